@@ -50,7 +50,6 @@ namespace Lanromex.Jalrenor.Comms.J2534
             if(returnValue == ReturnValue.STATUS_NOERROR) {
                 deviceId = (int)intPtrDeviceId; 
             }
-            Marshal.FreeHGlobal(intPtrDeviceId);
             return returnValue;
         }
         public ReturnValue PassThruClose(int deviceId) {
@@ -72,7 +71,6 @@ namespace Lanromex.Jalrenor.Comms.J2534
             if (returnValue == ReturnValue.STATUS_NOERROR) {
                 channelId = (int)intPtrChannelId; 
             }
-            Marshal.FreeHGlobal(intPtrChannelId);
             return returnValue;
 
         }
@@ -101,7 +99,6 @@ namespace Lanromex.Jalrenor.Comms.J2534
                 msg = PassThruMsg.MakePassThruMsgArrayFromPtr(intPtrMsg, numMsgs);
             }
 
-            Marshal.FreeHGlobal(intPtrNumMsgs);
             Marshal.FreeHGlobal(intPtrMsg);
 
             return (ReturnValue)returnValue;
@@ -120,7 +117,6 @@ namespace Lanromex.Jalrenor.Comms.J2534
             int returnValue = this.nativeMethods.PassThruWriteMsgs(channelId, intPtrMsg, out intPtrNumMsgs, timeout);
 
             numMsgs = (int)intPtrNumMsgs;
-            Marshal.FreeHGlobal(intPtrNumMsgs);
             Marshal.FreeHGlobal(intPtrMsg);
 
             return (ReturnValue)returnValue;
@@ -185,7 +181,6 @@ namespace Lanromex.Jalrenor.Comms.J2534
                 filterId = (int)intPtrFilterId;
             }
             
-            Marshal.FreeHGlobal(intPtrFilterId);
             Marshal.FreeHGlobal(intPtrMask);
             Marshal.FreeHGlobal(intPtrPattern);
             Marshal.FreeHGlobal(intPtrFlowControl);
@@ -203,17 +198,17 @@ namespace Lanromex.Jalrenor.Comms.J2534
         }
 
         /// <summary>
-        /// Three unmanaged ANSI buffers are created from empty strings for the driver to write
-        /// version text into. All three are read back whatever the returned status.
+        /// Three zeroed 80-byte unmanaged ANSI buffers are created for the driver to write version
+        /// text into. All three are read back whatever the returned status.
         /// </summary>
         public ReturnValue PassThruReadVersion(int deviceId, out string firmwareVersion, out string dllVersion, out string apiVersion) {
             firmwareVersion = "";
             dllVersion = "";
             apiVersion = "";
 
-            IntPtr intPtrFirmwareVersion = Marshal.StringToHGlobalAnsi(firmwareVersion);
-            IntPtr intPtrDllVersion = Marshal.StringToHGlobalAnsi(dllVersion);
-            IntPtr intPtrApiVersion = Marshal.StringToHGlobalAnsi(apiVersion);
+            IntPtr intPtrFirmwareVersion = Marshal.StringToHGlobalAnsi(new string('\0', 80));
+            IntPtr intPtrDllVersion = Marshal.StringToHGlobalAnsi(new string('\0', 80));
+            IntPtr intPtrApiVersion = Marshal.StringToHGlobalAnsi(new string('\0', 80));
 
             int returnValue = this.nativeMethods.PassThruReadVersion(deviceId, intPtrFirmwareVersion, intPtrDllVersion, intPtrApiVersion);
 
@@ -229,12 +224,12 @@ namespace Lanromex.Jalrenor.Comms.J2534
         }
 
         /// <summary>
-        /// The driver writes its error text into the unmanaged buffer, which is read back as ANSI
-        /// text and then freed.
+        /// The driver writes its error text into a zeroed 80-byte unmanaged buffer, which is read
+        /// back as ANSI text and then freed.
         /// </summary>
         public ReturnValue PassThruGetLastError(out string errorDescription) {
             errorDescription = "";
-            IntPtr intPtrErrorDescription = Marshal.StringToHGlobalAnsi(errorDescription);
+            IntPtr intPtrErrorDescription = Marshal.StringToHGlobalAnsi(new string('\0', 80));
 
             int returnValue = this.nativeMethods.PassThruGetLastError(intPtrErrorDescription);
 
