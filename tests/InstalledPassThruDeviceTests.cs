@@ -31,11 +31,14 @@ namespace Lanromex.Jalrenor.Comms.J2534.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(supportKey + "\\Bare")) {
                 key.SetValue("Name", "Bare Interface");
             }
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(supportKey + "\\Nameless")) {
+                key.SetValue("Vendor", "Vendor C");
+            }
         }
 
         [Fact]
         public void ListsEachInstalledDeviceWithItsValuesAndProtocols() {
-            Assert.Equal(2, InstalledPassThruDevice.InstalledPassThruDevices.Count);
+            Assert.Equal(3, InstalledPassThruDevice.InstalledPassThruDevices.Count);
             InstalledPassThruDevice full = InstalledPassThruDevice.InstalledPassThruDevices.Single(device => device.Name == "Full Interface");
             Assert.Equal("Vendor A", full.Vendor);
             Assert.Equal("/opt/vendor-a/passthru.so", full.FunctionLibrary);

@@ -156,9 +156,11 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
                         installedPassThruDevice.supportedProtocols = supportedProtocolList.ToArray();
                         
                         installedPassThruDevices.Add(installedPassThruDevice);
+                        vendor_key.Close();
 
                     }
                 }
+                baseKey.Close();
             }
             catch (Exception e)
             {
@@ -195,12 +197,12 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
 
         /// <summary>
         /// Compares names case-insensitively through ToUpper and returns the first match, or null
-        /// when none matches. A null argument, or a device whose Name is null, throws
+        /// when none matches. Devices whose Name is null are skipped. A null argument throws
         /// NullReferenceException.
         /// </summary>
         public static InstalledPassThruDevice GetPassThruDeviceByName(string name) {
             foreach(InstalledPassThruDevice installedPassThruDevice in InstalledPassThruDevices) {
-                if(installedPassThruDevice.Name.ToUpper() == name.ToUpper()) {
+                if(installedPassThruDevice.Name != null && installedPassThruDevice.Name.ToUpper() == name.ToUpper()) {
                     return installedPassThruDevice;
                 }
             }
