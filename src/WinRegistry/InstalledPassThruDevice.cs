@@ -102,40 +102,40 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
 
                     // The subkey names are fetched again on each pass, and each vendor key is
                     // opened by its index in that array.
-                    Microsoft.Win32.RegistryKey vendor_key = baseKey.OpenSubKey(baseKey.GetSubKeyNames()[i]);
+                    Microsoft.Win32.RegistryKey vendorKey = baseKey.OpenSubKey(baseKey.GetSubKeyNames()[i]);
 
-                    if (vendor_key != null)
+                    if (vendorKey != null)
                     {
                         Object obj;
 
                         // A missing value leaves the matching field null, so Name and the other
                         // properties can be null.
-                        obj = vendor_key.GetValue("Name");
+                        obj = vendorKey.GetValue("Name");
                         if (obj != null)
                         {
                             installedPassThruDevice.name = Convert.ToString(obj);
                         }
 
 
-                        obj = vendor_key.GetValue("Vendor");
+                        obj = vendorKey.GetValue("Vendor");
                         if (obj != null)
                         {
                             installedPassThruDevice.vendor = Convert.ToString(obj);
                         }
 
-                        obj = vendor_key.GetValue("FunctionLibrary");
+                        obj = vendorKey.GetValue("FunctionLibrary");
                         if (obj != null)
                         {
                             installedPassThruDevice.functionLibrary = Convert.ToString(obj);
                         }
 
-                        obj = vendor_key.GetValue("ConfigApplication");
+                        obj = vendorKey.GetValue("ConfigApplication");
                         if (obj != null)
                         {
                             installedPassThruDevice.configApplication = Convert.ToString(obj);
                         }
 
-                        obj = vendor_key.GetValue("ProductGroup");
+                        obj = vendorKey.GetValue("ProductGroup");
                         if (obj != null)
                         {
                             installedPassThruDevice.productGroup = Convert.ToString(obj);
@@ -147,7 +147,7 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
                         // member exists, whatever data that value holds.
                         foreach (ProtocolId enumValue in Enum.GetValues(typeof(ProtocolId)))
                         {
-                            obj = vendor_key.GetValue(enumValue.ToString());
+                            obj = vendorKey.GetValue(enumValue.ToString());
                             if (obj != null)
                             {
                                 supportedProtocolList.Add(enumValue);
@@ -156,7 +156,7 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
                         installedPassThruDevice.supportedProtocols = supportedProtocolList.ToArray();
                         
                         installedPassThruDevices.Add(installedPassThruDevice);
-                        vendor_key.Close();
+                        vendorKey.Close();
 
                     }
                 }
