@@ -63,11 +63,9 @@ namespace Lanromex.Jalrenor.Comms.J2534
         public ReturnValue PassThruConnect(int deviceId, ProtocolId protocolId, ConnectFlags flag, int baudrate, out int channelId) {
             channelId = 0;
 
-            int connectFlags = (int)flag;
-            
             IntPtr intPtrChannelId = new IntPtr(channelId);
 
-            ReturnValue returnValue = (ReturnValue)this.nativeMethods.PassThruConnect(deviceId, (int)protocolId, connectFlags, baudrate, out intPtrChannelId);
+            ReturnValue returnValue = (ReturnValue)this.nativeMethods.PassThruConnect(deviceId, (int)protocolId, (int)flag, baudrate, out intPtrChannelId);
             if (returnValue == ReturnValue.STATUS_NOERROR) {
                 channelId = (int)intPtrChannelId; 
             }
@@ -296,9 +294,7 @@ namespace Lanromex.Jalrenor.Comms.J2534
             Object output = null;
             // The packed pins go to the driver as a single J1962_PINS SET_CONFIG parameter on the
             // given channel.
-            ReturnValue code = this.PassThruIoctl(channelId, IoctlId.SET_CONFIG, sConfigList, out output);
-
-            return code;
+            return this.PassThruIoctl(channelId, IoctlId.SET_CONFIG, sConfigList, out output);
         }
 
         /// <summary>
@@ -307,11 +303,10 @@ namespace Lanromex.Jalrenor.Comms.J2534
         /// </summary>
         public ReturnValue PassThruReadVbatt(int deviceId, out double voltage) {
 
-            Object input = null;
             Object output = Double.NaN;
             voltage = 0;
 
-            ReturnValue code = this.PassThruIoctl(deviceId, IoctlId.READ_VBATT, input, out output);
+            ReturnValue code = this.PassThruIoctl(deviceId, IoctlId.READ_VBATT, null, out output);
             
             if (code == ReturnValue.STATUS_NOERROR) {                
                 voltage = Convert.ToDouble(output) / 1000;
@@ -322,10 +317,9 @@ namespace Lanromex.Jalrenor.Comms.J2534
 
         public ReturnValue PassThruReadProgrammingVoltage(int deviceId, out int voltage) {
 
-            Object input = null;
             Object output = 0;
 
-            ReturnValue code = this.PassThruIoctl(deviceId, IoctlId.READ_PROG_VOLTAGE, input, out output);
+            ReturnValue code = this.PassThruIoctl(deviceId, IoctlId.READ_PROG_VOLTAGE, null, out output);
             // Unboxed without checking the status. For this ioctl id PassThruIoctl always stores a
             // boxed Int32 in output, so the cast holds, and the raw value is returned unscaled.
             voltage = (int)output;
@@ -338,17 +332,15 @@ namespace Lanromex.Jalrenor.Comms.J2534
         /// </summary>
         public ReturnValue PassThruClearTxBuffer(int channelId) {
 
-            Object input = null;
             Object output = null;
 
-            return this.PassThruIoctl(channelId, IoctlId.CLEAR_TX_BUFFER, input, out output);
+            return this.PassThruIoctl(channelId, IoctlId.CLEAR_TX_BUFFER, null, out output);
         }
 
         public ReturnValue PassThruClearRxBuffer(int channelId) {
-            Object input = null;
             Object output = null;
 
-            return this.PassThruIoctl(channelId, IoctlId.CLEAR_RX_BUFFER, input, out output);
+            return this.PassThruIoctl(channelId, IoctlId.CLEAR_RX_BUFFER, null, out output);
         }
     }
 }

@@ -88,12 +88,9 @@ namespace Lanromex.Jalrenor.Comms.J2534.WinRegistry
                 // 32 bit               HKEY_LOCAL_MACHINE\Software\PassThruSupport.04.04
                 // 64 bit               HKEY_LOCAL_MACHINE\Software\Wow6432Node\PassThruSupport.04.04
 
-                string subKeyString = REGISTRY_PATH;
-
-
                 // OpenSubKey returns null when the key is absent. The SubKeyCount access then
                 // throws, and the catch below turns that into an empty list.
-                Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(subKeyString);
+                Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_PATH);
 
                 for (int i = 0; i < baseKey.SubKeyCount; i++)
                 {
